@@ -22,6 +22,8 @@ namespace lorrevia.com.UCS.Common.Tests
     {
         private const string c_SocketErrorPattern = "^(-131073)$";
 
+        private static readonly string s_INIFilePath = Path.Combine(INISystem.INIFileFolderPath, "UCSDNSRecovery.ini");
+
         private StringWriter m_Console = new StringWriter();
 
         private NTServiceBase4UCSGrandService m_Service = new NTServiceBase4UCSGrandService();
@@ -37,7 +39,7 @@ namespace lorrevia.com.UCS.Common.Tests
         /// </summary>
         private static void doWriteINI(params string[] inLines)
         {
-            File.WriteAllLines(Path.Combine(INISystem.INIFileFolderPath, "UCSDNSRecovery.ini"), inLines);
+            File.WriteAllLines(s_INIFilePath, inLines);
 
             typeof(INIDNSRecovery).GetField("s_INIDNSRecovery", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
@@ -135,8 +137,8 @@ namespace lorrevia.com.UCS.Common.Tests
 
             doWriteINI("LogFolderPath=" + aLogFolderPath);
 
-            // OFF mode, so message 9000 is not logged.
-            new DNSRecoveryMessageInfo(m_Service, "TESTCASE", "Tests", DNSRecoveryTypeCode.OFF, CheckMethod.CheckFQDNTypeCode.All).WriteLogWarningMessage(1210, "localhost");
+            // RecoveryType takes its default OFF, so message 9000 is not logged.
+            doMessageInfo().WriteLogWarningMessage(1210, "localhost");
 
             string[] aLines = File.ReadAllLines(Directory.GetFiles(aLogFolderPath, "*.log").Single());
 
@@ -144,7 +146,7 @@ namespace lorrevia.com.UCS.Common.Tests
 
             doWriteINI("LogFolderPath=");
 
-            new DNSRecoveryMessageInfo(m_Service, "TESTCASE", "Tests", DNSRecoveryTypeCode.OFF, CheckMethod.CheckFQDNTypeCode.All).WriteLogWarningMessage(1210, "localhost");
+            doMessageInfo().WriteLogWarningMessage(1210, "localhost");
 
             Assert.Empty(Directory.GetFiles(Directory.GetCurrentDirectory(), "*.log"));
 
@@ -176,7 +178,7 @@ namespace lorrevia.com.UCS.Common.Tests
 
             Assert.Throws<UserException>(() => INIDNSRecovery.GetInstance());
 
-            File.WriteAllLines(Path.Combine(INISystem.INIFileFolderPath, "UCSDNSRecovery.ini"), new[] { "MaximumRetryCount=3" });
+            File.WriteAllLines(s_INIFilePath, new[] { "MaximumRetryCount=3" });
 
             Assert.Equal(3, INIDNSRecovery.GetInstance().MaximumRetryCount);
         }
