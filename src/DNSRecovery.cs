@@ -176,7 +176,7 @@ namespace lorrevia.com.UCS.Common
                 }
 
                 //Flushのリカバリが有効な場合は、ipconfig /flushdnsする。
-                Process aProcess = ProcessControl.CreateProcessWithWait("cmd", "/c ipconfig /flushdns");
+                using Process aProcess = ProcessControl.CreateProcessWithWait("cmd", "/c ipconfig /flushdns");
 
                 if (aProcess.ExitCode != 0)
                 {
