@@ -1,7 +1,7 @@
 /*
  * Resolves a host name to one IPv4 address, retrying failed lookups after a fixed wait and, in
  * Flush mode, clearing the DNS cache with ipconfig /flushdns before a retry. GetIPAddress runs the
- * attempt loop, doFrush does a lookup and a flush inside a WaitMutex, and doTryGetHostAddresses
+ * attempt loop, doFlush does a lookup and a flush inside a WaitMutex, and doTryGetHostAddresses
  * turns each lookup into a TryGetHostAddressesResult that tells the loop to return, retry or
  * throw. Settings come from the shared INIDNSRecovery instance, while the mode, the IPv4 filter
  * and all logging come from the DNSRecoveryMessageInfo passed in.
@@ -76,15 +76,15 @@ namespace lorrevia.com.UCS.Common
                     if (inMessageInfo.RecoveryType == DNSRecoveryTypeCode.Flush)
                     {
                         string aIPv4Address;
-                        // A Retry from doFrush means either that no flush was due on this attempt
+                        // A Retry from doFlush means either that no flush was due on this attempt
                         // or that the flush succeeded, and in both cases the ordinary lookup below
                         // still runs in this same iteration.
-                        TryGetHostAddressesResult aFlushResult = doFrush(aINIDNSRecovery, inMessageInfo, inHostName, aCounter, out aIPv4Address);
+                        TryGetHostAddressesResult aFlushResult = doFlush(aINIDNSRecovery, inMessageInfo, inHostName, aCounter, out aIPv4Address);
 
                         if (aFlushResult == TryGetHostAddressesResult.OK)
                         {
                             // The counter text carries the (Before DNS Flush) suffix here, which
-                            // tells a success found inside doFrush apart from one found by the
+                            // tells a success found inside doFlush apart from one found by the
                             // ordinary lookup.
                             inMessageInfo.WriteLogWarningMessage(1300, inHostName, aIPv4Address, doGetCounterEdit(aCounter, true));
                             return aIPv4Address;
@@ -154,7 +154,7 @@ namespace lorrevia.com.UCS.Common
         /// ipconfig /flushdns: exit code 0 gives Retry so the caller looks up again, and any other
         /// code gives DNSError, which makes GetIPAddress throw.
         /// </summary>
-        private static TryGetHostAddressesResult doFrush(INIDNSRecovery inINIDNSRecovery, DNSRecoveryMessageInfo inMessageInfo, string inHostName, int inCounter, out string outIPv4Address)
+        private static TryGetHostAddressesResult doFlush(INIDNSRecovery inINIDNSRecovery, DNSRecoveryMessageInfo inMessageInfo, string inHostName, int inCounter, out string outIPv4Address)
         {
             outIPv4Address = null;
 
