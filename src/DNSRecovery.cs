@@ -99,7 +99,6 @@ namespace lorrevia.com.UCS.Common
                         }
                         else if (aFlushResult == TryGetHostAddressesResult.IPv4NotFound)
                         {
-                            GUID.GetGUID();
                             inMessageInfo.WriteLogWarningMessage(1330, inHostName, doGetCounterEdit(aCounter, true));
                             throw new DNSRecoveryException("An invalid IP Address was returned from DNS");
                         }
